@@ -3,6 +3,7 @@ using System.Collections.Specialized;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace FirmwareUpgrade
@@ -145,7 +146,7 @@ namespace FirmwareUpgrade
 		}
 
 		/// <summary>
-		/// Makes one request, handling the window's messages while it waits.
+		/// Makes one request, handling the window's messages while it runs.
 		/// </summary>
 		/// <returns>The text of the answer, or null if the instrument has no such item</returns>
 		private string Exchange(string method, string path, Stream body)
@@ -161,20 +162,18 @@ namespace FirmwareUpgrade
 			_request = request;
 			try
 			{
+				// The request runs on a pool thread, away from the window's synchronization
+				// context, while this thread handles the messages; the request is ended when the
+				// time runs out.
+				Task<string> exchange = Task.Run(() => Send(request, body));
 				DateTime end = DateTime.UtcNow.AddSeconds(EXCHANGE_TIMEOUT);
-				if(body != null)
+				while(!((IAsyncResult)exchange).AsyncWaitHandle.WaitOne(50))
 				{
-					request.ContentLength = body.Length;
-					IAsyncResult sent = request.BeginGetRequestStream(null, null);
-					Wait(sent, end);
-					using(Stream s = request.EndGetRequestStream(sent))
-						body.CopyTo(s);
+					Application.DoEvents();
+					if(DateTime.UtcNow > end)
+						request.Abort();
 				}
-				IAsyncResult answered = request.BeginGetResponse(null, null);
-				Wait(answered, end);
-				using(WebResponse response = request.EndGetResponse(answered))
-				using(StreamReader reader = new StreamReader(response.GetResponseStream()))
-					return reader.ReadToEnd().Trim();
+				return exchange.GetAwaiter().GetResult();
 			}
 			catch(WebException ex)
 			{
@@ -199,17 +198,19 @@ namespace FirmwareUpgrade
 		}
 
 		/// <summary>
-		/// Handles the window's messages until the operation completes, ending the request when
-		/// the time runs out.
+		/// Sends the request and its body, and reads the answer
 		/// </summary>
-		private void Wait(IAsyncResult operation, DateTime end)
+		private static string Send(HttpWebRequest request, Stream body)
 		{
-			while(!operation.AsyncWaitHandle.WaitOne(50))
+			if(body != null)
 			{
-				Application.DoEvents();
-				if(DateTime.UtcNow > end)
-					_request.Abort();
+				request.ContentLength = body.Length;
+				using(Stream s = request.GetRequestStream())
+					body.CopyTo(s);
 			}
+			using(WebResponse response = request.GetResponse())
+			using(StreamReader reader = new StreamReader(response.GetResponseStream()))
+				return reader.ReadToEnd().Trim();
 		}
 	}
 }

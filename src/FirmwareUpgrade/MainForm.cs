@@ -840,6 +840,7 @@ It may be necessary to upgrade a second time depending on the versions of firmwa
 		private void cmdUpgrade_Click(object sender, EventArgs e)
 		{
 			bool bUpgraded = false;
+			bool bCanceled = false;
 			try
 			{
 				//Get the firmware versions to upgrade and confirm that they really want
@@ -862,6 +863,7 @@ It may be necessary to upgrade a second time depending on the versions of firmwa
 					MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button2);
 				if(DialogResult.Cancel == (DialogResult)response)
 				{
+					bCanceled = true;
 					SetStatusText("Firmware upgrade canceled.");
 				}
 				else
@@ -966,7 +968,8 @@ It may be necessary to upgrade a second time depending on the versions of firmwa
 				{
 					_UpgradeEta = 0;
 					tmrProgress.Enabled = false;
-					SetStatusText("No firmware was upgraded");
+					if(!bCanceled)
+						SetStatusText("No firmware was upgraded");
 					labRebootInfo.Visible = false;
 				}
 

@@ -37,7 +37,6 @@ namespace FirmwareUpgrade.Tests
 		/// </summary>
 		public Action Tick;
 		private HashSet<Form> _answered = new HashSet<Form>();
-		private bool _ticking;
 
 		/// <summary>
 		/// Starts the program in the folder and runs the steps on a thread of their own, since
@@ -52,11 +51,16 @@ namespace FirmwareUpgrade.Tests
 				{
 					Environment.CurrentDirectory = folder;
 					Window w = new Window();
-					using(System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer())
+					// Two timers, as a timer does not tick again until its handler returns: a box
+					// the action opens is answered by the other.
+					using(System.Windows.Forms.Timer answerer = new System.Windows.Forms.Timer())
+					using(System.Windows.Forms.Timer actor = new System.Windows.Forms.Timer())
 					{
-						timer.Interval = 100;
-						timer.Tick += (s, e) => w.OnTick();
-						timer.Start();
+						answerer.Interval = actor.Interval = 100;
+						answerer.Tick += (s, e) => w.AnswerBoxes();
+						actor.Tick += (s, e) => { if(w.Tick != null) w.Tick(); };
+						answerer.Start();
+						actor.Start();
 						w.Form = new MainForm();
 						w.Form.Show();
 						Application.DoEvents();
@@ -85,25 +89,15 @@ namespace FirmwareUpgrade.Tests
 			Run(ProgramFolder, steps);
 		}
 
-		private void OnTick()
+		private void AnswerBoxes()
 		{
-			if(_ticking) return;
-			_ticking = true;
-			try
+			foreach(Form f in Application.OpenForms.Cast<Form>().ToArray())
 			{
-				foreach(Form f in Application.OpenForms.Cast<Form>().ToArray())
+				if(f.GetType().Name == "MessageBoxForm" && _answered.Add(f))
 				{
-					if(f.GetType().Name == "MessageBoxForm" && _answered.Add(f))
-					{
-						Boxes.Add((string)f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f));
-						f.DialogResult = Answer;
-					}
+					Boxes.Add((string)f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f));
+					f.DialogResult = Answer;
 				}
-				if(Tick != null) Tick();
-			}
-			finally
-			{
-				_ticking = false;
 			}
 		}
 
