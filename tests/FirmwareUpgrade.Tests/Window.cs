@@ -85,8 +85,16 @@ namespace FirmwareUpgrade.Tests
 		/// </summary>
 		public static void RunInLab(Action<Window> steps)
 		{
-			Assert.True(Environment.GetEnvironmentVariable("LAB_NAMESPACE") != null, "Run the tests through stubs/lab.");
+			AssertInLab();
 			Run(ProgramFolder, steps);
+		}
+
+		/// <summary>
+		/// Stops a test that would send to the network outside the lab
+		/// </summary>
+		public static void AssertInLab()
+		{
+			Assert.True(Environment.GetEnvironmentVariable("LAB_NAMESPACE") != null, "Run the tests through stubs/lab.");
 		}
 
 		private void AnswerBoxes()
