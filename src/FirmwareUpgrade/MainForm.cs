@@ -1059,6 +1059,8 @@ It may be necessary to upgrade a second time depending on the versions of firmwa
 						_currentInst.AbortUpgrade();
 						tmrProgress.Enabled = false;
 					}
+					// Answered once: Application.Exit in Closed does not ask again.
+					_UpgradeEta = 0;
 					Thread.Sleep(TimeSpan.FromMilliseconds(200));
 				}
 			}

@@ -42,6 +42,22 @@ namespace FirmwareUpgrade.Tests
 		}
 
 		[Fact]
+		public void TickingRowsEnablesUpgrade()
+		{
+			Window.SetVersion(FRA, "1", "01.02.00");
+			Window.RunInLab(w =>
+			{
+				w.Add(FRA);
+				w.Click("cmdCheck");
+				Button upgrade = w.Get<Button>("cmdUpgrade");
+				w.Table.Items[0].Checked = false;
+				Assert.False(upgrade.Enabled);
+				w.Table.Items[1].Checked = true;
+				Assert.True(upgrade.Enabled);
+			});
+		}
+
+		[Fact]
 		public void CheckVersionsShowsFailuresInStatus()
 		{
 			Window.RunInLab(w =>
@@ -158,9 +174,9 @@ namespace FirmwareUpgrade.Tests
 					}
 				};
 				w.Click("cmdUpgrade");
-				// Asked at each close; Application.Exit in Closed asks once more.
-				Assert.True(w.Boxes.Count >= 3);
-				Assert.All(w.Boxes.Skip(1), b => Assert.StartsWith("There is an upgrade in progress.", b));
+				Assert.Equal(3, w.Boxes.Count);
+				Assert.StartsWith("There is an upgrade in progress.", w.Boxes[1]);
+				Assert.Equal(w.Boxes[1], w.Boxes[2]);
 				Assert.True(w.Form.IsDisposed);
 			});
 			Assert.Equal("01.00.00", Window.Identify(PSTAT).FirmwareVersions["DSP Firmware"]);

@@ -18,6 +18,7 @@ namespace FirmwareUpgrade.Tests
 			{
 				Assert.Empty(w.Boxes);
 				Assert.EndsWith(" V2.1", w.Form.Text);
+				Assert.Equal(5, w.Table.Columns[0].DisplayIndex);
 				string help = w.Get<RichTextBox>("rtfInstructions").Text;
 				Assert.Contains("1455A FRA", help);
 				Assert.Contains("ModuLab PSTAT1MS", help);
