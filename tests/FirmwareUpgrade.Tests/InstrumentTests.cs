@@ -19,15 +19,29 @@ namespace FirmwareUpgrade.Tests
 			return w.Rows.Select(r => r[column]).ToArray();
 		}
 
+		/// <summary>
+		/// Sets the DSP firmware of both stand-ins older than the pack's
+		/// </summary>
+		private static void MakeUpgradesDue()
+		{
+			Window.SetVersion(FRA, "1", "01.02.00");
+			Window.SetVersion(PSTAT, "1", "01.00.00");
+		}
+
+		private static void AddBothAndCheck(Window w)
+		{
+			w.Add(FRA);
+			w.Add(PSTAT);
+			w.Click("cmdCheck");
+		}
+
 		[Fact]
 		public void CheckVersionsReadsBothInstruments()
 		{
 			Window.SetVersion(FRA, "1", "01.02.00");
 			Window.RunInLab(w =>
 			{
-				w.Add(FRA);
-				w.Add(PSTAT);
-				w.Click("cmdCheck");
+				AddBothAndCheck(w);
 				Assert.Equal(new[] { FRA, "", PSTAT, "" }, Columns(w, 1));
 				Assert.Equal(new[] { "FRA", "", "Pstat", "" }, Columns(w, 2));
 				Assert.Equal(new[] { "DSP Firmware", "ARM Firmware", "DSP Firmware", "ARM Firmware" }, Columns(w, 3));
@@ -80,9 +94,7 @@ namespace FirmwareUpgrade.Tests
 		{
 			Window.RunInLab(w =>
 			{
-				w.Add(FRA);
-				w.Add(PSTAT);
-				w.Click("cmdCheck");
+				AddBothAndCheck(w);
 				w.Get<TextBox>("txtPassword").Text = "wrong";
 				w.Click("cmdCheck");
 				Assert.Equal(new[] { FRA, PSTAT }, Columns(w, 1));
@@ -96,13 +108,10 @@ namespace FirmwareUpgrade.Tests
 		[Fact]
 		public void UpgradeSendsTheTickedItems()
 		{
-			Window.SetVersion(FRA, "1", "01.02.00");
-			Window.SetVersion(PSTAT, "1", "01.00.00");
+			MakeUpgradesDue();
 			Window.RunInLab(w =>
 			{
-				w.Add(FRA);
-				w.Add(PSTAT);
-				w.Click("cmdCheck");
+				AddBothAndCheck(w);
 				w.Click("cmdUpgrade");
 				Assert.StartsWith("This operation will overwrite", w.Boxes[0]);
 				Assert.Equal(new[] { "Done", "", "Done", "" }, Columns(w, 6));
@@ -135,13 +144,10 @@ namespace FirmwareUpgrade.Tests
 		[Fact]
 		public void AbortEndsTheUploadInProgress()
 		{
-			Window.SetVersion(FRA, "1", "01.02.00");
-			Window.SetVersion(PSTAT, "1", "01.00.00");
+			MakeUpgradesDue();
 			Window.RunInLab(w =>
 			{
-				w.Add(FRA);
-				w.Add(PSTAT);
-				w.Click("cmdCheck");
+				AddBothAndCheck(w);
 				w.Tick = () =>
 				{
 					if(w.Rows[0][6] == "Upgrading")
@@ -156,13 +162,10 @@ namespace FirmwareUpgrade.Tests
 		[Fact]
 		public void ClosingDuringAnUpgradeAsksFirst()
 		{
-			Window.SetVersion(FRA, "1", "01.02.00");
-			Window.SetVersion(PSTAT, "1", "01.00.00");
+			MakeUpgradesDue();
 			Window.RunInLab(w =>
 			{
-				w.Add(FRA);
-				w.Add(PSTAT);
-				w.Click("cmdCheck");
+				AddBothAndCheck(w);
 				int closes = 0;
 				w.Tick = () =>
 				{
