@@ -164,15 +164,23 @@ namespace FirmwareUpgrade.Tests
 		}
 
 		/// <summary>
-		/// Sets the present version of a stand-in instrument's firmware item, through an upload
+		/// An instrument logged in to a stand-in with the default password
 		/// </summary>
-		public static void SetVersion(string address, string identifier, string version)
+		private static Instrument StandIn(string address)
 		{
 			Instrument inst = new Instrument();
 			inst.Address = address;
 			inst.User = "upgrade";
 			inst.Password = "tortavik";
-			inst.UploadFirmware(identifier, new MemoryStream(Encoding.ASCII.GetBytes(version + "\n")), "test.bin");
+			return inst;
+		}
+
+		/// <summary>
+		/// Sets the present version of a stand-in instrument's firmware item, through an upload
+		/// </summary>
+		public static void SetVersion(string address, string identifier, string version)
+		{
+			StandIn(address).UploadFirmware(identifier, new MemoryStream(Encoding.ASCII.GetBytes(version + "\n")), "test.bin");
 		}
 
 		/// <summary>
@@ -180,10 +188,7 @@ namespace FirmwareUpgrade.Tests
 		/// </summary>
 		public static Instrument Identify(string address)
 		{
-			Instrument inst = new Instrument();
-			inst.Address = address;
-			inst.User = "upgrade";
-			inst.Password = "tortavik";
+			Instrument inst = StandIn(address);
 			Firmware pack = new Firmware();
 			pack.LoadFirmwareAssembly(Path.Combine(ProgramFolder, "firmware.dll"));
 			inst.IdentifyProduct(pack.Products);
