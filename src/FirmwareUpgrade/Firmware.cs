@@ -35,13 +35,15 @@ namespace FirmwareUpgrade
 				// The assembly is set before reading the index because GetFirmwareFile reads from
 				// it; on any failure it is reset to null so no half-loaded pack remains.
 				_firmwareAssembly = Assembly.LoadFrom(firmwareDll);
-				Stream s = GetFirmwareFile(INDEX_FILE);
-				// The index is deserialized into a separate Firmware instance and only its
-				// products and version are copied, so the loaded assembly reference here is kept.
-				XmlSerializer xmlser = new XmlSerializer(typeof(Firmware));
-                Firmware pack = (Firmware)xmlser.Deserialize(s);
-				_products = pack._products;
-				_packVersion = pack._packVersion;
+				using (Stream s = GetFirmwareFile(INDEX_FILE))
+				{
+					// The index is deserialized into a separate Firmware instance and only its
+					// products and version are copied, so the loaded assembly reference here is kept.
+					XmlSerializer xmlser = new XmlSerializer(typeof(Firmware));
+					Firmware pack = (Firmware)xmlser.Deserialize(s);
+					_products = pack._products;
+					_packVersion = pack._packVersion;
+				}
 			}
 			catch (Exception e)
 			{

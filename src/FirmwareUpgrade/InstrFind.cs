@@ -303,72 +303,77 @@ namespace FirmwareUpgrade
 
             IPEndPoint endpoint = new IPEndPoint(IPAddress.None, 0);
 
-            // Spray the client request on each network
-            foreach (IPAddress address in Addresses)
+            try
             {
-                endpoint.Address = address;
-                endpoint.Port = DISCOVERY_PORT_TORTAVIK;
-
-                socket.SendTo(DISCOVERY_MESSAGE_TORTAVIK, endpoint);
-            }
-
-            // Spin and collect probe responses
-            IPEndPoint recendpoint = new IPEndPoint(IPAddress.Any, 0);
-            EndPoint remote = (EndPoint)recendpoint;
-            byte[] receiveBuffer = new byte[1024];
-            // Each reply is taken from the same socket, so replies to all the queries sent above
-            // are collected together.
-            while (alii.Count < Count)
-            {
-                InstrumentInfo ii = new InstrumentInfo();
-                try
+                // Spray the client request on each network
+                foreach (IPAddress address in Addresses)
                 {
-                    int cnt = socket.ReceiveFrom(receiveBuffer, ref remote);
-                    recendpoint = (IPEndPoint)remote;
-                    // The sender address is used, not anything in the reply text.
-                    ii.Address = recendpoint.Address.ToString(); // The address of the thing that sent it - the thing we need to connect to
+                    endpoint.Address = address;
+                    endpoint.Port = DISCOVERY_PORT_TORTAVIK;
 
-                    if (cnt == 0) ii = null;
-                    else
+                    socket.SendTo(DISCOVERY_MESSAGE_TORTAVIK, endpoint);
+                }
+
+                // Spin and collect probe responses
+                IPEndPoint recendpoint = new IPEndPoint(IPAddress.Any, 0);
+                EndPoint remote = (EndPoint)recendpoint;
+                byte[] receiveBuffer = new byte[1024];
+                // Each reply is taken from the same socket, so replies to all the queries sent above
+                // are collected together.
+                while (alii.Count < Count)
+                {
+                    InstrumentInfo ii = new InstrumentInfo();
+                    try
                     {
-                        string reply = Encoding.ASCII.GetString(receiveBuffer, 0, cnt);
-                        string[] prms = reply.Split(':');
-                        ii.Model = prms[0]; // ModuLab XM
-                        // Reply format is "model:#id[:slot]"; the first character of the second
-                        // field is dropped before parsing, e.g. "#123456" gives 123456. A
-                        // malformed reply throws a FormatException or IndexOutOfRangeException
-                        // that is not caught here.
-                        int iid = int.Parse(prms[1].Remove(0, 1)); // #123456
-                        ii.Identity = iid.ToString();
-                        ii.SlotNumber = "0"; // Assume single loaded instrument
-                        if (prms.Length > 2) ii.SlotNumber = prms[2].ToString(); // Multi-board set up
+                        int cnt = socket.ReceiveFrom(receiveBuffer, ref remote);
+                        recendpoint = (IPEndPoint)remote;
+                        // The sender address is used, not anything in the reply text.
+                        ii.Address = recendpoint.Address.ToString(); // The address of the thing that sent it - the thing we need to connect to
+
+                        if (cnt == 0) ii = null;
+                        else
+                        {
+                            string reply = Encoding.ASCII.GetString(receiveBuffer, 0, cnt);
+                            string[] prms = reply.Split(':');
+                            ii.Model = prms[0]; // ModuLab XM
+                            // Reply format is "model:#id[:slot]"; the first character of the second
+                            // field is dropped before parsing, e.g. "#123456" gives 123456. A
+                            // malformed reply throws a FormatException or IndexOutOfRangeException
+                            // that is not caught here.
+                            int iid = int.Parse(prms[1].Remove(0, 1)); // #123456
+                            ii.Identity = iid.ToString();
+                            ii.SlotNumber = "0"; // Assume single loaded instrument
+                            if (prms.Length > 2) ii.SlotNumber = prms[2].ToString(); // Multi-board set up
+                        }
+                    }
+                    catch (SocketException se)
+                    {
+                        if (se.ErrorCode == WSAETIMEDOUT) break; // no more results
+                        // A connection reset, which can follow sending to an unreachable port, is
+                        // skipped so collection continues; other socket errors propagate.
+                        if (se.ErrorCode == WSAECONNRESET) ii = null; // net failure
+                        else throw se;
+                    }
+
+                    if (ii != null)
+                    {
+                        // Check for duplicates
+                        bool found = false;
+                        // An instrument reached by several broadcasts replies more than once; only the
+                        // first reply from each address is kept.
+                        foreach (InstrumentInfo search in alii)
+                            if (search.Address.Equals(ii.Address))
+                            { found = true; break; }
+                        if (!found)
+                            alii.Add(ii);
                     }
                 }
-                catch (SocketException se)
-                {
-                    if (se.ErrorCode == WSAETIMEDOUT) break; // no more results
-                    // A connection reset, which can follow sending to an unreachable port, is
-                    // skipped so collection continues; other socket errors propagate.
-                    if (se.ErrorCode == WSAECONNRESET) ii = null; // net failure
-                    else throw se;
-                }
-
-                if (ii != null)
-                {
-                    // Check for duplicates
-                    bool found = false;
-                    // An instrument reached by several broadcasts replies more than once; only the
-                    // first reply from each address is kept.
-                    foreach (InstrumentInfo search in alii)
-                        if (search.Address.Equals(ii.Address))
-                        { found = true; break; }
-                    if (!found)
-                        alii.Add(ii);
-                }
             }
-
-            // Finished
-            CloseSocket(ref socket);
+            finally
+            {
+                // Finished
+                CloseSocket(ref socket);
+            }
 
             // Sort the list by address
             alii.Sort(new ComparerInstrumentInfoEthernet());

@@ -121,7 +121,7 @@ namespace FirmwareUpgrade
 		}
 
 		/// <summary>
-		/// Sends a firmware file to the instrument, and waits until it has been taken
+		/// Sends a firmware file to the instrument, waits until it has been taken, and closes the file
 		/// </summary>
 		/// <param name="identifier">The identifier of the firmware item in the instrument</param>
 		/// <param name="data">The content of the file</param>
@@ -130,8 +130,9 @@ namespace FirmwareUpgrade
 		{
 			_aborted = false;
 			string path = string.Format("firmware/{0}/{1}", Uri.EscapeDataString(identifier), Uri.EscapeDataString(fileName));
-			if(Exchange("PUT", path, data) == null)
-				throw new InstrumentException("Unknown firmware item");
+			using(data)
+				if(Exchange("PUT", path, data) == null)
+					throw new InstrumentException("Unknown firmware item");
 		}
 
 		/// <summary>
