@@ -212,7 +212,7 @@ namespace FirmwareUpgrade
             while (cnt-- > 0)
             {
                 // Count 1 stops collecting as soon as one reply arrives.
-                InstrumentInfo[] iis = FindIntsruments(ips, 1);
+                InstrumentInfo[] iis = FindInstruments(ips, 1);
                 if ((iis != null) && (iis.GetLength(0) > 0))
                 {
                     inst = iis[0];
@@ -238,7 +238,7 @@ namespace FirmwareUpgrade
                 if (netconfs[i].Address != IPAddress.None)
                     al.Add(netconfs[i].Broadcast);
 
-            return FindIntsruments((IPAddress[])al.ToArray(typeof(IPAddress)), 0);
+            return FindInstruments((IPAddress[])al.ToArray(typeof(IPAddress)), 0);
         }
 
 
@@ -261,7 +261,7 @@ namespace FirmwareUpgrade
                     al.Add(netconfs[i].Broadcast);
             al.Add(IPAddress.Broadcast);
 
-            return FindIntsruments((IPAddress[])al.ToArray(typeof(IPAddress)), 0);
+            return FindInstruments((IPAddress[])al.ToArray(typeof(IPAddress)), 0);
         }
 
         /// <summary>
@@ -289,7 +289,7 @@ namespace FirmwareUpgrade
         /// <param name="Addresses">List of broadcast addresses to send the ID REQ command</param>
         /// <param name="Count">Stop receiving as soon as we have this many results. 0 means wait for all results</param>
         /// <returns></returns>
-        private InstrumentInfo[] FindIntsruments(IPAddress[] Addresses, int Count)
+        private InstrumentInfo[] FindInstruments(IPAddress[] Addresses, int Count)
         {
             ArrayList alii = new ArrayList();
 
