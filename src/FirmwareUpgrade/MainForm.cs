@@ -635,7 +635,7 @@ It may be necessary to upgrade a second time depending on the versions of firmwa
 
 				SetStatusText("Searching for Instruments");
 
-				string[] GetNetworksNotAssigned = InstrumentFinder.GetConnectingNetworks();
+				string[] connectingNetworks = InstrumentFinder.GetConnectingNetworks();
 				
 				//FindAllInstruments
 				InstrumentFinder finder = new InstrumentFinder();
@@ -661,12 +661,12 @@ It may be necessary to upgrade a second time depending on the versions of firmwa
 
 				// The hint is shown only when nothing was found and some networks are still
 				// reported as acquiring addresses.
-				if((0 == c) && (0 != GetNetworksNotAssigned.Length))
+				if((0 == c) && (0 != connectingNetworks.Length))
 				{
 					StringBuilder sb = new StringBuilder();
 					sb.Append("No instruments were detected on the network.\n" +
 								"The following networks are still acquiring IP addresses:\n");
-					foreach(string network in GetNetworksNotAssigned)
+					foreach(string network in connectingNetworks)
 					{ 
 						sb.Append(string.Format("   {0}\n", network));
 					}
@@ -1190,13 +1190,11 @@ It may be necessary to upgrade a second time depending on the versions of firmwa
 		private void TableCheckVersionNumbers()
 		{ 
 			//Remember the current colours
-			Color c1 = labNeedsChecking.BackColor;
+			Color needsChecking = labNeedsChecking.BackColor;
 			// The colours are taken from the table key labels, so changing a key colour changes
 			// the matching rows too.
-			Color c2 = labUpToDate.BackColor;
-			Color c3 = labUpgradeRequired.BackColor;
-			Color c4 = labNeedsChecking.BackColor;
-			Color c5 = labNeedsChecking.BackColor;
+			Color upToDate = labUpToDate.BackColor;
+			Color upgradeRequired = labUpgradeRequired.BackColor;
 
 			// Versions are compared as text. This orders them like numbers only because each of
 			// the three parts has two digits, e.g. "01.10.00" sorts after "01.09.05".
@@ -1213,31 +1211,31 @@ It may be necessary to upgrade a second time depending on the versions of firmwa
 				// attention and leaves it unticked.
 				if(GetListItemText(item, TableColumns.Status) != "")
 				{
-					item.BackColor = c5;
+					item.BackColor = needsChecking;
 				}
 				else if(isVersionRegex.IsMatch(versCur) && isVersionRegex.IsMatch(versNew))
 				{
 					if(versNew == versCur)
 					{
-						item.BackColor = c2;
+						item.BackColor = upToDate;
 					}
 					else if(0 < String.Compare(versNew, versCur))
 					{
-						item.BackColor = c3;
+						item.BackColor = upgradeRequired;
 						item.Checked = true;
 					}
 					else
 					{
 						// When the pack version is older than the instrument's, the row gets the
 						// attention colour but is not ticked.
-						item.BackColor = c4;
+						item.BackColor = needsChecking;
 					}
 				}
 				else
 				{
 					// When either version cannot be read, the row is ticked so that firmware is
 					// offered for upgrade.
-					item.BackColor = c1;
+					item.BackColor = needsChecking;
 					item.Checked = true;
 				}
 			}
@@ -1246,7 +1244,7 @@ It may be necessary to upgrade a second time depending on the versions of firmwa
 		/// <summary>
 		/// Sets the text of list item for the specified column.
 		/// </summary>
-		private ListViewItem.ListViewSubItem SetListItemText(ListViewItem listItem, TableColumns column, string statusText)
+		private ListViewItem.ListViewSubItem SetListItemText(ListViewItem listItem, TableColumns column, string text)
 		{
 			// Rows are created with only some cells filled, so empty sub-items are added until the
 			// column index exists. For example, setting Status (6) on a row with two sub-items
@@ -1255,7 +1253,7 @@ It may be necessary to upgrade a second time depending on the versions of firmwa
 			{
 				listItem.SubItems.Add("");
 			}
-			listItem.SubItems[(int)column].Text = statusText;
+			listItem.SubItems[(int)column].Text = text;
 			return listItem.SubItems[(int)column];
 		}
 
