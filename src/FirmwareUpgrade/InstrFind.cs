@@ -316,7 +316,7 @@ namespace FirmwareUpgrade
 
                 // Spin and collect probe responses
                 IPEndPoint recendpoint = new IPEndPoint(IPAddress.Any, 0);
-                EndPoint remote = (EndPoint)recendpoint;
+                EndPoint remote = recendpoint;
                 byte[] receiveBuffer = new byte[1024];
                 // Each reply is taken from the same socket, so replies to all the queries sent above
                 // are collected together.
@@ -343,7 +343,7 @@ namespace FirmwareUpgrade
                             int iid = int.Parse(prms[1].Remove(0, 1)); // #123456
                             ii.Identity = iid.ToString();
                             ii.SlotNumber = "0"; // Assume single loaded instrument
-                            if (prms.Length > 2) ii.SlotNumber = prms[2].ToString(); // Multi-board set up
+                            if (prms.Length > 2) ii.SlotNumber = prms[2]; // Multi-board set up
                         }
                     }
                     catch (SocketException se)

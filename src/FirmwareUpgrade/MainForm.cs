@@ -807,7 +807,7 @@ It may be necessary to upgrade a second time depending on the versions of firmwa
 					}
 					UpdateTable(inst);
 					// Progress counts finished instruments, e.g. the second of three gives 66.
-					SetProgress((int)(100.0 * ((double)(i+1)) / ((double)insts.Count)));
+					SetProgress((int)(100.0 * (i+1) / insts.Count));
 					// The flag is set by the Abort button, which can only be handled while
 					// SetStatusText or SetProgress pump messages. It stops the loop after the
 					// current instrument.
@@ -859,16 +859,15 @@ It may be necessary to upgrade a second time depending on the versions of firmwa
 
 				// Cancel, the second button, is the default so that pressing Enter does not start
 				// overwriting firmware.
-				int response = (int)MessageBox.Show(this, text, this.Text,
+				DialogResult response = MessageBox.Show(this, text, this.Text,
 					MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button2);
-				if(DialogResult.Cancel == (DialogResult)response)
+				if(DialogResult.Cancel == response)
 				{
 					bCanceled = true;
 					SetStatusText("Firmware upgrade canceled.");
 				}
 				else
 				{
-					int index = 0;
 					labRebootInfo.Text = "Do not reboot!";
 					labRebootInfo.ForeColor = Color.Red;
 					labRebootInfo.Visible = true;
@@ -934,8 +933,6 @@ It may be necessary to upgrade a second time depending on the versions of firmwa
 								}
 								SetListItemText(item, TableColumns.Status, inst.Status);
 							}
-							
-							index++;
 						}
 						
 						if(_bAbortUpgrade)
@@ -1040,14 +1037,14 @@ It may be necessary to upgrade a second time depending on the versions of firmwa
 			// _UpgradeEta above zero means an upload or the final wait is still running.
 			if(_UpgradeEta > 0)
 			{
-				int response = (int)MessageBox.Show(this, 
+				DialogResult response = MessageBox.Show(this, 
 					string.Format(
 						"There is an upgrade in progress. It is recommended that you wait for it to finish" + 
 						" or use the 'Abort' button before exiting.{0}" +
 						"Do You still want to exit.", 
 				Environment.NewLine), this.Text, 
 				MessageBoxButtons.YesNo, MessageBoxIcon.Error, MessageBoxDefaultButton.Button2);
-				if(DialogResult.No == (DialogResult)response)
+				if(DialogResult.No == response)
 				{
 					e.Cancel = true;
 				}
