@@ -143,7 +143,7 @@ It may be necessary to upgrade a second time depending on the versions of firmwa
 			InitializeComponent();
 		}
         
-		#region Insert form code here
+		#region Windows Form Designer generated code
         
 		/// <summary>
 		/// Dispose method
@@ -613,7 +613,7 @@ It may be necessary to upgrade a second time depending on the versions of firmwa
 			FormatWindowForVisualStyles(this);
 
 			// With seven columns the second argument is 5.
-			lstInstruments.SetColumnPosition(0, lstInstruments.Columns.Count - 2);
+			lstInstruments.SetColumnPosition((int)TableColumns.Upgrade, lstInstruments.Columns.Count - 2);
 
 			LockInterface(false);
 			
