@@ -251,8 +251,7 @@ namespace FirmwareUpgrade
         public InstrumentInfo[] FindAllInstruments()
         {
             NetworkConfig[] netconfs = GetLocalNetworks();
-            int cnt = netconfs.GetLength(0);
-            if (cnt == 0)
+            if (netconfs.GetLength(0) == 0)
                 return null;
 
             ArrayList al = new ArrayList();
